@@ -54,7 +54,7 @@ public class RoundManager
         for (int i = 0; i < piezas; i++)
             botin.Add(currentLevel.spawnableScrap[unico != -1 ? unico : GetRandomWeightedIndex(pesos.ToArray(), random)].spawnableItem);
 
-        int cuenta = botin.Count;
-        for (int i = 0; i < cuenta; i++) spawnedScrap.Add(botin[i]);
+        // The first read of botin.Count after the draw, where Sorteo hangs GrabacionEnBlackMesa.
+        if (botin.Count > 0) spawnedScrap.AddRange(botin);
     }
 }
