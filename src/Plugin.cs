@@ -162,7 +162,7 @@ internal static class Sorteo
             Catalogo.Gloom == null || Catalogo.Hyve == null) return;
 
         // Seeding from randomMapSeed gives the same outcome for every round with that seed.
-        System.Random luna = new(StartOfRound.Instance.randomMapSeed ^ unchecked((int)0x2A7B6303));
+        System.Random luna = new(StartOfRound.Instance.randomMapSeed ^ 0x2A7B6303);
         if (luna.Next(4) != 0) return;
         // Overwrites one entry at a random index, Gloom or Hyve with equal odds; the list length
         // stays the same.
