@@ -162,11 +162,11 @@ internal static class Sorteo
             Catalogo.Gloom == null || Catalogo.Hyve == null) return;
 
         // Seeding from randomMapSeed gives the same outcome for every round with that seed.
-        System.Random luna = new(StartOfRound.Instance.randomMapSeed ^ 0x2A7B6303);
-        if (luna.Next(4) != 0) return;
+        System.Random azar = new(StartOfRound.Instance.randomMapSeed ^ 0x2A7B6303);
+        if (azar.Next(4) != 0) return;
         // Overwrites one entry at a random index, Gloom or Hyve with equal odds; the list length
         // stays the same.
-        botin[luna.Next(botin.Count)] = luna.Next(2) == 0 ? Catalogo.Gloom : Catalogo.Hyve;
+        botin[azar.Next(botin.Count)] = azar.Next(2) == 0 ? Catalogo.Gloom : Catalogo.Hyve;
     }
 
     private static int[] AjustarPesos(int[] pesos, RoundManager ronda, int piezas)
