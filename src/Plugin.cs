@@ -189,18 +189,18 @@ internal static class Sorteo
 
         long resto = total - grabaciones;
         // Sets the tape-to-other ratio to 1.5^(1/piezas) − 1, so the chance of no tape over piezas
-        // draws is about 2/3; piezas 1 with resto 900 gives otros 450, a per-draw tape chance of
+        // draws is about 2/3; piezas 1 with resto 900 gives objetivo 450, a per-draw tape chance of
         // 450/1350.
-        long otros = (long)Math.Ceiling(resto * (Math.Pow(1.5, 1.0 / piezas) - 1.0));
-        // After scaling, the total is grabaciones × (resto + otros), and this test keeps it within
+        long objetivo = (long)Math.Ceiling(resto * (Math.Pow(1.5, 1.0 / piezas) - 1.0));
+        // After scaling, the total is grabaciones × (resto + objetivo), and this test keeps it within
         // int.
-        if (otros <= grabaciones || resto + otros > int.MaxValue / grabaciones) return pesos;
+        if (objetivo <= grabaciones || resto + objetivo > int.MaxValue / grabaciones) return pesos;
 
         for (int i = 0; i < pesos.Length; i++)
         {
-            // The tapes' total becomes grabaciones × otros against grabaciones × resto for the
-            // rest: grabaciones 100, otros 450 and resto 900 give 45000 against 90000.
-            long m = Catalogo.Grabaciones.Contains(tabla[i].spawnableItem) ? otros : grabaciones;
+            // The tapes' total becomes grabaciones × objetivo against grabaciones × resto for the
+            // rest: grabaciones 100, objetivo 450 and resto 900 give 45000 against 90000.
+            long m = Catalogo.Grabaciones.Contains(tabla[i].spawnableItem) ? objetivo : grabaciones;
             pesos[i] = (int)(pesos[i] * m);
         }
         return pesos;
